@@ -283,6 +283,7 @@ namespace LanvoTro.LANTANIA
       }
     }
 
+    [CommandMethod("DetectaMANZANAS")]
     public void DetectaMANZANAS()
     {
       var ed = DWG.Editor; // Para UI (escribir mensajes)
@@ -304,6 +305,7 @@ namespace LanvoTro.LANTANIA
 
     }
 
+    [CommandMethod("DetectaLOTES")]
     public void DetectaLOTES()
     {
       var ed = DWG.Editor; // Para UI (escribir mensajes)
@@ -319,6 +321,7 @@ namespace LanvoTro.LANTANIA
       }
     }
 
+    [CommandMethod("DetectaCUVS")]
     public void DetectaCUVS()
     {
       var ed = DWG.Editor; // Para UI (escribir mensajes)
@@ -484,6 +487,7 @@ namespace LanvoTro.LANTANIA
       #endregion
     }
 
+    [CommandMethod("4LOTES", CommandFlags.NoHistory | CommandFlags.Transparent)] //Seteo de Comando
     public void ActualizaLOTESAnterior()
     {
       Document currentDoc = Application.DocumentManager.MdiActiveDocument;
@@ -876,6 +880,7 @@ namespace LanvoTro.LANTANIA
     public void ActualizaCUVS_VV()
     {
       var ed = DWG.Editor; // Para UI (escribir mensajes)
+      layer = new AutoCADLayer(LAYER_RESULTADO_CONSTRUCCIONES);
 
       var viewtableinitial = ed.GetCurrentView(); // Guarda la vista actual para al final restaurar
 

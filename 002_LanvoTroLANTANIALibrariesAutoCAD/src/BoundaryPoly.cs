@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.LayerManager;
 using Autodesk.AutoCAD.Runtime;
 using Nameless.Libraries.HoukagoTeaTime.Mio;
 using Nameless.Libraries.HoukagoTeaTime.Mio.Entities;
@@ -335,7 +334,7 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                         }
 
                         totalProc++;
-                        totalProcSuc++;
+                        if (handleItems[txtTagHandle] == StatusPoly.Succeed) totalProcSuc++;
                     }
                     else
                     {

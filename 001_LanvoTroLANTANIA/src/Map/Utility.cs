@@ -12,6 +12,7 @@ using Autodesk.Gis.Map.Constants;
 using Autodesk.Gis.Map.ObjectData;
 using Autodesk.Gis.Map.HostMapApplicationServices;
 using Autodesk.Gis.Map.Project;
+using OpenMode = Autodesk.Gis.Map.Constants.OpenMode;
 
 namespace LanvoTro.LANTANIA.Map
 {
