@@ -11,13 +11,13 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     public enum DxfCode { Operator = -4, Start = 0, Text = 1, LayerName = 8 }
 
-    public enum HatchLoopTypes { Default = 0, External = 1, Outermost = 16 }
+    public enum HatchLoopTypes { Outermost = 16 }
 
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+    public enum HatchPatternType { PreDefined = 1 }
 
     public struct Handle
     {
@@ -33,12 +33,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public class ResultBuffer : IEnumerable
+    public class ResultBuffer
     {
         private readonly List<TypedValue> values;
         public ResultBuffer(params TypedValue[] values) { this.values = new List<TypedValue>(values); }
         public TypedValue[] AsArray() => values.ToArray();
-        public IEnumerator GetEnumerator() => values.GetEnumerator();
     }
 
     public struct ObjectId
@@ -74,7 +73,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => ids.Count;
         public ObjectId this[int index] => ids[index];
         public int Add(ObjectId value) { ids.Add(value); return ids.Count - 1; }
-        public bool Contains(ObjectId value) => ids.Contains(value);
         public IEnumerator GetEnumerator() => ids.GetEnumerator();
     }
 
@@ -82,7 +80,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<DBObject> objects = new List<DBObject>();
         public int Count => objects.Count;
-        public DBObject this[int index] => objects[index];
         public int Add(DBObject value) { objects.Add(value); return objects.Count - 1; }
         public IEnumerator GetEnumerator() => objects.GetEnumerator();
     }

@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public double DistanceTo(Point3d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y) + (Z - other.Z) * (Z - other.Z));
-        public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
