@@ -68,8 +68,9 @@ namespace LanvoTro.LANTANIA
 
     /// <summary>
     /// Busca los textos de capaDestino que cruzan el poligono. Con uno solo, su texto se escribe en
-    /// el campo campoEscribir del object data capaOrigen del poligono y se regresa; si no, regresa
-    /// null. El hatch de estado es del color dado cuando se capturo el numero y 202 cuando no.
+    /// el campo campoEscribir del object data capaOrigen del poligono y se regresa; si no hay uno
+    /// solo o no se pudo escribir, regresa null. El hatch de estado es del color dado cuando se
+    /// capturo el numero y 202 cuando no.
     /// </summary>
     private string ProcesaPolilineaSimple(Polyline poligono, string capaOrigen, string capaDestino, string campoEscribir, int color, bool hatch)
     {
@@ -83,10 +84,14 @@ namespace LanvoTro.LANTANIA
 
       if (Selector.SelectByCrossingPolygon(poligono.ExtractPolylineVertices(), filtro, out ObjectIdCollection idsSeleccionados, out PromptSelectionResult state) && idsSeleccionados.Count == 1)
       {
-        numero = idsSeleccionados[0].Entity<DBText>().TextString;
+        var texto = idsSeleccionados[0].Entity<DBText>().TextString;
 
         var map = new Utility(DWG);
-        if (!map.UpdateODRecordToEntity(capaOrigen, poligono.ObjectId, new Dictionary<string, object> { { campoEscribir, numero } }))
+        if (map.UpdateODRecordToEntity(capaOrigen, poligono.ObjectId, new Dictionary<string, object> { { campoEscribir, texto } }))
+        {
+          numero = texto;
+        }
+        else
         {
           DWG.Editor.WriteMessage("\nError escribiendo el atributo " + campoEscribir + " : " + map.ErrorMsg);
         }
