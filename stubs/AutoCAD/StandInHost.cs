@@ -262,6 +262,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         private static Point3d ParsePoint(string text) => TryParsePoint(text, out var p) ? p : throw new FormatException("Not a point: " + text);
 
-        private static Point2d ParsePoint2d(string text) => new Point2d(ParsePoint(text).X, ParsePoint(text).Y);
+        private static Point2d ParsePoint2d(string text)
+        {
+            var p = ParsePoint(text);
+            return new Point2d(p.X, p.Y);
+        }
     }
 }
