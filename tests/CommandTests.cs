@@ -88,6 +88,8 @@ namespace LanvoTro.LANTANIA.Tests
             Assert.Contains("LINE SMB_LOTES_ERROR COLOR=255,0,0 59.5,9.5 60.5,10.5\n", drawing);
             Assert.Contains("XRECORD HandleDbTextLotes 3|1 4|1 5|0\nXRECORD Validation True\n", drawing);
             Assert.Contains("exitosamente : 2, de un total de 3.", output);
+            Assert.StartsWith("LAYER 0 COLOR=7\n", drawing);
+            Assert.Contains("\nCURRENT 0\n", drawing);
         }
 
         [Fact]

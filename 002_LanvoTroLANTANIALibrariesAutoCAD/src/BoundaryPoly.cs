@@ -347,8 +347,8 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                     }
                 }
 
-                // The user's current layer is restored before the layer states, so the restore
-                // loop can skip it by name.
+                // The user's current layer is made current again before the layer states are
+                // restored, so the working layer can take back its own saved state.
                 AutoCADLayer.SetCurrentLayer(currentLayer);
 
                 // The saved handle list is rewritten only when at least one label was processed; a
@@ -369,14 +369,11 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                 }
 
                 #region RESTABLECIENDO LAS CAPAS
-                // The current layer is skipped during restore because AutoCAD does not allow
-                // freezing the current layer.
+                // Every layer gets its saved state back, the current layer included: its state was
+                // read while it was current, so it is never frozen.
                 foreach (var item in layerStatusDic.Keys)
                 {
-                    if (currentLayer.LayerName != item)
-                    {
-                        AutoCADLayer.SetLayerStatus(item, layerStatusDic[item]);
-                    }
+                    AutoCADLayer.SetLayerStatus(item, layerStatusDic[item]);
                 }
                 #endregion
 
