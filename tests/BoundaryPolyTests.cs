@@ -12,7 +12,7 @@ namespace LanvoTro.LANTANIA.Tests
         public void BPolyCmdTestTracesEachLabelsLotInRedAndCrossesTheLabelOutsideEveryLot()
         {
             Host.Open("PLINE SMB_LOTES 0,0 20,0 20,20 0,20 CLOSED\nPLINE SMB_LOTES 20,0 40,0 40,20 20,20 CLOSED\n" +
-                "TEXT SMB_NUM_LOTE 10,10 1\nTEXT SMB_NUM_LOTE 30,10 2\nTEXT SMB_NUM_LOTE 60,10 3\n");
+                "TEXT SMB_NUM_LOTE 10,10 1\nMTEXT SMB_NUM_LOTE 30,10 2\nINSERT SMB_NUM_LOTE 60,10 3\n");
             var boundary = new BoundaryPoly();
             Host.Call(boundary.BPolyCMD_Test, "ALL");
             Assert.Equal("Succeed Succeed Failed", string.Join(" ", boundary.NuBPolyResult.Select(r => r.Status)));

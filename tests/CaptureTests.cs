@@ -57,8 +57,9 @@ TEXT SMB_CUV_P1 8,9 CUV-P1
         [Fact]
         public void CapturaNumsLotesVvHandsTheLotNumberToTheBuildingsOfEveryLevel()
         {
-            Host.Open(Levels, "CAPTURA_NUMS_LOTES_VV\nALL\n");
+            var output = Host.Open(Levels + "PLINE SMB_LOTES 40,0 60,0 60,20 40,20 CLOSED\nTEXT SMB_NUM_LOTE 50,15 2\n", "CAPTURA_NUMS_LOTES_VV\nALL\n");
             Assert.Equal(2, Count(Host.Drawing, "OD SMB_CONSTRUCCIONES CUV= NUM_LOTE=1 NUM_MANZANA=M1"));
+            Assert.Contains("exitosamente : 1, de un total de 2.", output);
         }
 
         [Fact]

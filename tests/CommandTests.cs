@@ -53,6 +53,9 @@ namespace LanvoTro.LANTANIA.Tests
             Host.Open(Host.Block, "ACTUALIZA_CUV_MANUAL\n8\nA 6\nACTUALIZA_CUV_MANUAL\n7\n5 9\n");
             Assert.Contains("OD SMB_CONSTRUCCIONES CUV=CUV0002 NUM_LOTE=2 NUM_MANZANA=\n", Host.Drawing);
             Assert.Contains("OD SMB_CONSTRUCCIONES CUV=CUV0001 NUM_LOTE=1 NUM_MANZANA=\n", Host.Drawing);
+
+            Assert.Contains("Error: Selecciona el CUV y el Numero de Lote", Host.Open(Host.Block, "ACTUALIZA_CUV_MANUAL\n8\n6\n"));
+            Assert.Contains("OD SMB_CONSTRUCCIONES CUV= NUM_LOTE= NUM_MANZANA=\n", Host.Drawing);
         }
 
         [Fact]

@@ -23,6 +23,8 @@ namespace LanvoTro.LANTANIA.Tests
 
             Assert.True(map.RetrieveODRecordFromEntity("T", Id(0, 0), out var data));
             Assert.Equal(new Dictionary<string, object> { { "I", 3 }, { "R", 2.5 }, { "C", "x" }, { "P", "Point(1,2,0)" } }, data);
+            Assert.True(map.RetrieveODRecordFromEntity("CNR_T", Id(0, 0), out data));
+            Assert.Equal(new Dictionary<string, object> { { "C", "y" } }, data);
 
             Assert.True(map.UpdateODRecordToEntity("T", Id(0, 0), new Dictionary<string, object> { { "I", "7" }, { "R", 1 }, { "P", "0,0" } }));
             Assert.Contains("  OD T I=7 R=1 C=x P=1,2\n  OD CNR_T C=y\n", Host.Drawing);

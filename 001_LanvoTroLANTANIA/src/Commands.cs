@@ -146,7 +146,12 @@ namespace LanvoTro.LANTANIA
         {
           // The first picked text decides the order. If it is on the CUV layer, the second pick is
           // taken as the lot number; otherwise the roles are swapped. Both branches index [1], so
-          // at least two texts must be picked.
+          // the command stops when fewer than two texts are picked.
+          if (textoDisponibles.Count < 2)
+          {
+            ed.WriteMessage("\nError: Selecciona el CUV y el Numero de Lote \n");
+            return;
+          }
           if (textoDisponibles[0].Layer == LAYER_CUVS)
           {
             _cuv = textoDisponibles[0].TextString;
@@ -704,9 +709,9 @@ namespace LanvoTro.LANTANIA
           var odRecords = new Dictionary<string, object> { };
           var map = new Utility(DWG);
 
-          // Unlike ActualizaLOTES, there is no null check on nLote. A null number still counts as
-          // a success if the stored value is also null.
-          if (map.RetrieveODRecordFromEntity(LAYER_LOTES, _lote.ObjectId, out odRecords) && (nLote == (string)odRecords["NUM_LOTE"]))
+          // As in ActualizaLOTES, a lot counts as a success only if a number was captured and the
+          // stored NUM_LOTE equals that number.
+          if ((nLote != null) && map.RetrieveODRecordFromEntity(LAYER_LOTES, _lote.ObjectId, out odRecords) && (nLote == (string)odRecords["NUM_LOTE"]))
           {
             qtyTotalItemsExitosos++;
 

@@ -108,8 +108,7 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
 
         #region COMANDOS
         /// <summary>
-        /// Test variant: isTest turns on the debug drawing in RayCastingMode. Every selected entity
-        /// is cast to DBText, so an MText or block label throws here.
+        /// Test variant: isTest turns on the debug drawing in RayCastingMode.
         /// </summary>
         public void BPolyCMD_Test()
         {
@@ -119,7 +118,7 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                 NuBPolyResult = new List<BoundaryResult>();
                 foreach (var item in list)
                 {
-                    var text = (DBText)item;
+                    var text = item;
                     var location = PointTools.GetMidPoint(item.GeometricExtents.MinPoint, item.GeometricExtents.MaxPoint);
                     var pt1 = new Point2d(location.X - RADIUS, location.Y - RADIUS / 2);
                     var pt2 = new Point2d(location.X + RADIUS, location.Y + RADIUS / 2);
@@ -276,7 +275,7 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                 // screen.
                 for (int i = 0; i < list.Count; i++)
                 {
-                    index = ((int)System.Math.Round((double)i / totalElements, 0));
+                    index = ((int)System.Math.Round((double)i * 100 / totalElements, 0));
 
                     // The handle value is used as the key because it stays the same across
                     // sessions, while an ObjectId does not.

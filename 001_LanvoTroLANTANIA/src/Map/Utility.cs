@@ -78,10 +78,10 @@ namespace LanvoTro.LANTANIA.Map
 
             Table ODTable = mMapProj.ODTables[tableName];
             
-            using (Records records = mMapProj.ODTables.GetObjectRecords(0, entId, OpenMode.OpenForWrite, false))
+            using (Records records = ODTable.GetObjectTableRecords(0, entId, OpenMode.OpenForWrite, false))
             {
-                // An entity with no attached records is a success and leaves the dictionary empty,
-                // so callers cannot tell "no record" from "no fields" by the return value.
+                // An entity with no record of this table is a success and leaves the dictionary
+                // empty, so callers cannot tell "no record" from "no fields" by the return value.
                 if (records.Count == 0) { return true; }
 
                 foreach (Record record in records)
