@@ -45,18 +45,17 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
         {
             get
             {
-                // The -4 codes are the AutoCAD grouping markers that build the filter as (MText OR
-                // DBText) AND layer.
+                // The operator codes are the AutoCAD grouping markers that build the filter as
+                // (MText OR DBText) AND layer.
                 TypedValue[] acTypValAr = new TypedValue[7];
-                acTypValAr.SetValue(new TypedValue(-4, "<and"), 0);
-                acTypValAr.SetValue(new TypedValue(-4, "<or"), 1);
-                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, MText.GetClass(typeof(MText)).DxfName.ToString()), 2);
-                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, DBText.GetClass(typeof(DBText)).DxfName.ToString()), 3);
-                acTypValAr.SetValue(new TypedValue(-4, "or>"), 4);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "<and"), 0);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "<or"), 1);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, MText.GetClass(typeof(MText)).DxfName), 2);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, DBText.GetClass(typeof(DBText)).DxfName), 3);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "or>"), 4);
                 acTypValAr.SetValue(new TypedValue((int)DxfCode.LayerName, LOTE_NUM_LAYER), 5);
-                acTypValAr.SetValue(new TypedValue(-4, "and>"), 6);
-                SelectionFilter selTextLayerFilter = new SelectionFilter(acTypValAr);
-                return selTextLayerFilter;
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "and>"), 6);
+                return new SelectionFilter(acTypValAr);
             }
         }
         public SelectionFilter CFilterTextLayer
@@ -64,16 +63,15 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
             get
             {
                 TypedValue[] acTypValAr = new TypedValue[8];
-                acTypValAr.SetValue(new TypedValue(-4, "<and"), 0);
-                acTypValAr.SetValue(new TypedValue(-4, "<or"), 1);
-                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, MText.GetClass(typeof(MText)).DxfName.ToString()), 2);
-                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, DBText.GetClass(typeof(DBText)).DxfName.ToString()), 3);
-                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, BlockReference.GetClass(typeof(BlockReference)).DxfName.ToString()), 4);
-                acTypValAr.SetValue(new TypedValue(-4, "or>"), 5);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "<and"), 0);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "<or"), 1);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, MText.GetClass(typeof(MText)).DxfName), 2);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, DBText.GetClass(typeof(DBText)).DxfName), 3);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Start, BlockReference.GetClass(typeof(BlockReference)).DxfName), 4);
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "or>"), 5);
                 acTypValAr.SetValue(new TypedValue((int)DxfCode.LayerName, LOTE_NUM_LAYER), 6);
-                acTypValAr.SetValue(new TypedValue(-4, "and>"), 7);
-                SelectionFilter selTextLayerFilter = new SelectionFilter(acTypValAr);
-                return selTextLayerFilter;
+                acTypValAr.SetValue(new TypedValue((int)DxfCode.Operator, "and>"), 7);
+                return new SelectionFilter(acTypValAr);
             }
         }
 
@@ -83,15 +81,14 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
             {
                 TypedValue[] acTypValAr = new TypedValue[1];
                 acTypValAr.SetValue(new TypedValue((int)DxfCode.LayerName, BOUND_LAYER), 0);
-                SelectionFilter selTextLayerFilter = new SelectionFilter(acTypValAr);
-                return selTextLayerFilter;
+                return new SelectionFilter(acTypValAr);
             }
         }
 
-        public Color CrossColor { get { return Autodesk.AutoCAD.Colors.Color.FromRgb(255, 0, 0); } }
-        public Color Color1 { get { return Autodesk.AutoCAD.Colors.Color.FromRgb(0, 255, 0); } }
-        public Color Color2 { get { return Autodesk.AutoCAD.Colors.Color.FromRgb(0, 0, 255); } }
-        public Color BPolyColor { get { return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, 5); } }
+        public Color CrossColor { get { return Color.FromRgb(255, 0, 0); } }
+        public Color Color1 { get { return Color.FromRgb(0, 255, 0); } }
+        public Color Color2 { get { return Color.FromRgb(0, 0, 255); } }
+        public Color BPolyColor { get { return Color.FromColorIndex(ColorMethod.ByAci, 5); } }
         public bool EnableValidation { get { return GetFlag(); } set { SetFlag(value); } }
 
         #endregion
@@ -118,12 +115,9 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                 NuBPolyResult = new List<BoundaryResult>();
                 foreach (var item in list)
                 {
-                    var text = item;
                     var location = PointTools.GetMidPoint(item.GeometricExtents.MinPoint, item.GeometricExtents.MaxPoint);
-                    var pt1 = new Point2d(location.X - RADIUS, location.Y - RADIUS / 2);
-                    var pt2 = new Point2d(location.X + RADIUS, location.Y + RADIUS / 2);
 
-                    NewBPoly(location, text, Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, 1));
+                    NewBPoly(location, item, Color.FromColorIndex(ColorMethod.ByAci, 1));
                 }
             }
         }
@@ -275,7 +269,7 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                 // screen.
                 for (int i = 0; i < list.Count; i++)
                 {
-                    index = ((int)System.Math.Round((double)i * 100 / totalElements, 0));
+                    index = (int)System.Math.Round((double)i * 100 / totalElements);
 
                     // The handle value is used as the key because it stays the same across
                     // sessions, while an ObjectId does not.
@@ -298,15 +292,15 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
                         var pt1 = new Point2d(location.X - RADIUS, location.Y - RADIUS / 2);
                         var pt2 = new Point2d(location.X + RADIUS, location.Y + RADIUS / 2);
 
-                        Zoom.ByWindow(new Nameless.Libraries.HoukagoTeaTime.Yui.Structures.ZoomWindow(new Point2d(location.X - RADIUS, location.Y - RADIUS / 2), pt2), 1.5);
+                        Zoom.ByWindow(new Nameless.Libraries.HoukagoTeaTime.Yui.Structures.ZoomWindow(pt1, pt2), 1.5);
 
                         // Reads the lot layer's color for the new outline. A missing or locked
                         // layer gives null, and BPolyColor (ACI 5) is used instead.
-                        var handle = new TransactionMoment<object, Color>(GetLayerColor, "Error al obtener el color de la capa").Run(BOUND_LAYER);
+                        var layerColor = new TransactionMoment<object, Color>(GetLayerColor, "Error al obtener el color de la capa").Run(BOUND_LAYER);
 
-                        if (handle == null) { handle = BPolyColor; }
+                        if (layerColor == null) { layerColor = BPolyColor; }
                         //Se crea el poly y se Hace el proceso de actualizar de acuerdo con el resultado.
-                        newPoly = NewBPoly(location, list[i], handle);
+                        newPoly = NewBPoly(location, list[i], layerColor);
 
                         // Records the status of this attempt. A label that failed before is
                         // overwritten with its new result.
@@ -592,14 +586,12 @@ namespace LanvoTro.LANTANIA.Libraries.AutoCAD
         #region METODOS QUE PERMITEN DETERMINAR QUE SON DIBUJABLES LAS ENTIDADES ADQUIRIDAS
         private bool IsDrawable(DBObjectCollection objs, Point3d pt, DBText txt)
         {
-            var filterToCross = SelFilterRule(objs, pt, txt);
-            return filterToCross;
+            return SelFilterRule(objs, pt, txt);
         }
 
         private bool IsDrawable(DBObjectCollection objs, Point3d pt)
         {
-            var filterToCross = RayCastingMode(objs, pt);
-            return filterToCross;
+            return RayCastingMode(objs, pt);
         }
 
         private bool IsDrawable()

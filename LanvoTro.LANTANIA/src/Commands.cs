@@ -127,8 +127,6 @@ namespace LanvoTro.LANTANIA
         
         polyId = polilinea.ObjectId; // Guardamos el id de la poli-linea para actualizar su area
 
-        var curDoc = DWG.Database;
-
         string _cuv = "";
         string _numLote = "";
 
@@ -204,8 +202,6 @@ namespace LanvoTro.LANTANIA
         }
 
         polyId = polilinea.ObjectId; // Guardamos el id de la poli-linea para actualizar su area
-
-        var curDoc = DWG.Database;
 
         string _cuv = "";
         string _numLote = "";
@@ -434,13 +430,13 @@ namespace LanvoTro.LANTANIA
             qtyTotalItemsExitosos++;
             
             // Obtiene y guarda los puntos que conforman la polilínea
-            var puntosLote = Manzana.ExtractPolylineVertices();
+            var puntosManzana = Manzana.ExtractPolylineVertices();
             
             // Both lot polylines and old lot status hatches are picked up by crossing the block
             // outline.
             if (EntityFilter.TryFilterCreation(new List<EntityType> {EntityType.Polyline,EntityType.Hatch}, new List<string> { LAYER_LOTES,LAYER_RESULTADO_LOTES }, out SelectionFilter selectorFiltro))
             {
-              if (Selector.SelectByCrossingPolygon(puntosLote, selectorFiltro, out ObjectIdCollection entidadesSeleccionadas, out PromptSelectionResult state))
+              if (Selector.SelectByCrossingPolygon(puntosManzana, selectorFiltro, out ObjectIdCollection entidadesSeleccionadas, out PromptSelectionResult state))
               {
                 short count=0;
                 var lotesEhatches = new ObjectIdCollection();
@@ -595,7 +591,7 @@ namespace LanvoTro.LANTANIA
                 {
                   switch (_entity)
                   {
-                    case Polyline lote_:
+                    case Polyline construccion:
                       lCapaOrigen = LAYER_CONSTRUCCIONES;
                       lCapaDestino = LAYER_CUVS;
                       lCampoEscribir = "NUM_LOTE";
@@ -605,7 +601,7 @@ namespace LanvoTro.LANTANIA
                       // block number that the lot already holds.
                       odRecords2.Add(lCampoEscribir, (string)odRecords["NUM_LOTE"]);
                       odRecords2.Add("NUM_MANZANA", (string)odRecords["NUM_MANZANA"]);
-                      if (!map.UpdateODRecordToEntity(lCapaOrigen, lote_.ObjectId, odRecords2))
+                      if (!map.UpdateODRecordToEntity(lCapaOrigen, construccion.ObjectId, odRecords2))
                       {
                         ed.WriteMessage("\nError escribiendo los atributos " + lCampoEscribir + " , NUM_MANZANA : " + map.ErrorMsg);
                       }
@@ -645,11 +641,11 @@ namespace LanvoTro.LANTANIA
     private Point3dCollection ScalePl(Polyline lote, double factor)
     {
       var pIns = new Point3dCollection();
-      using (var docLock = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
+      using (var tr = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
       {
         // The entity is opened ForWrite and transformed inside a transaction that is never
         // committed. Committing it would leave every lot permanently enlarged by the factor.
-        Polyline lweMaster = ((lote.ObjectId).GetObject(OpenMode.ForWrite) as Polyline);
+        Polyline lweMaster = lote.ObjectId.GetObject(OpenMode.ForWrite) as Polyline;
         // The scaling is done before the vertices are read, so the returned points are the
         // enlarged outline and not the stored one.
         lweMaster.TransformBy(Matrix3d.Scaling(factor, lote.GetMidPoint()));
@@ -733,7 +729,7 @@ namespace LanvoTro.LANTANIA
                 {
                   switch (_entity)
                   {
-                    case Polyline lote_:
+                    case Polyline construccion:
                       lCapaOrigen = LAYER_CONSTRUCCIONES;
                       lCapaDestino = LAYER_CUVS;
                       lCampoEscribir = "NUM_LOTE";
@@ -741,7 +737,7 @@ namespace LanvoTro.LANTANIA
                       var odRecords2 = new Dictionary<string, object> { };
                       odRecords2.Add(lCampoEscribir, (string)odRecords["NUM_LOTE"]);
                       odRecords2.Add("NUM_MANZANA", (string)odRecords["NUM_MANZANA"]);
-                      if (!map.UpdateODRecordToEntity(lCapaOrigen, lote_.ObjectId, odRecords2))
+                      if (!map.UpdateODRecordToEntity(lCapaOrigen, construccion.ObjectId, odRecords2))
                       {
                         ed.WriteMessage("\nError escribiendo los atributos " + lCampoEscribir + " , NUM_MANZANA : " + map.ErrorMsg);
                       }
@@ -901,8 +897,8 @@ namespace LanvoTro.LANTANIA
 
       // The filter has to be built before the prompt can restrict the selection to the per-level
       // building layers. If either step fails, nothing runs and the counts stay at zero.
-      if (EntityFilter.TryFilterCreation(new List<EntityType> { EntityType.Polyline }, capasConstrucciones, out SelectionFilter ENT_Filter) &&
-          Selector.Entities("Selecciona las viviendas (construcciones) a las que se les capturara su CUV:", ENT_Filter, out List<Entity> polylines))
+      if (EntityFilter.TryFilterCreation(new List<EntityType> { EntityType.Polyline }, capasConstrucciones, out SelectionFilter selectorFiltro) &&
+          Selector.Entities("Selecciona las viviendas (construcciones) a las que se les capturara su CUV:", selectorFiltro, out List<Entity> polylines))
       {
         var capaActual = AutoCADLayer.GetCurrentLayer();
 
